@@ -836,4 +836,80 @@ namespace LocalWPFixer
             }
         }
     }
+
+    public class MetricCard : Panel
+    {
+        private Label lblTitle = new Label { Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = Color.FromArgb(148, 163, 184), AutoSize = true, Location = new Point(12, 10) };
+        private Label lblValue = new Label { Font = new Font("Segoe UI", 14f, FontStyle.Bold), AutoSize = true, Location = new Point(10, 28) };
+        private Label lblSub = new Label { Font = new Font("Segoe UI", 8f), ForeColor = Color.FromArgb(148, 163, 184), AutoSize = true, Location = new Point(12, 62) };
+
+        public MetricCard()
+        {
+            this.BackColor = Color.FromArgb(30, 41, 59);
+            this.Controls.Add(lblTitle);
+            this.Controls.Add(lblValue);
+            this.Controls.Add(lblSub);
+        }
+
+        // A null title keeps the current one (UpdateCard changes only value, sub-line and colour)
+        public void SetData(string title, string value, string sub, Color color)
+        {
+            if (title != null) lblTitle.Text = title;
+            lblValue.Text = value;
+            lblValue.ForeColor = color;
+            lblSub.Text = sub;
+        }
+    }
+
+    public class ModernButton : Button
+    {
+        public ModernButton(string text, Color back, Color hover, Color fore)
+        {
+            this.Text = text;
+            this.BackColor = back;
+            this.ForeColor = fore;
+            this.FlatStyle = FlatStyle.Flat;
+            this.FlatAppearance.BorderSize = 0;
+            this.FlatAppearance.MouseOverBackColor = hover;
+            this.Cursor = Cursors.Hand;
+        }
+    }
+
+    public class ModernProgressBar : Control
+    {
+        private int value;
+
+        // Percent filled, 0 to 100
+        public int Value
+        {
+            get { return value; }
+            set { this.value = value; Invalidate(); }
+        }
+
+        public ModernProgressBar()
+        {
+            this.DoubleBuffered = true;
+            this.BackColor = Color.FromArgb(51, 65, 85);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            using (Brush fill = new SolidBrush(Color.FromArgb(16, 185, 129)))
+            {
+                e.Graphics.FillRectangle(fill, 0, 0, Width * value / 100, Height);
+            }
+        }
+    }
+
+    public class Program
+    {
+        [STAThread]
+        public static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -30,12 +31,23 @@ namespace LocalWPDoctor.Tests
             Write(MysqlJs, "const maxTries = 5;\n");
             Write(MariadbJs, "const maxTries = 30;\n");
             Write(Pid, "4242");
+            Write(SiteConfig("alpha"), "[mysqld]\ninnodb_log_file_size = 96M\n");
+            Write(SiteConfig("beta"), "[mysqld]\ninnodb_log_file_size = 96M\ninnodb_flush_log_at_trx_commit = 2\n");
         }
+
+        public static string SiteConfig(string site) => Path.Combine(Home, "Local Sites", site, "conf", "mysql", "my.cnf.hbs");
 
         public static void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
+        }
+
+        // A shell script that records its first argument in the file beside it named "<path>.args"
+        public static void Script(string path)
+        {
+            Write(path, "#!/bin/sh\necho \"$1\" > \"$0.args\"\n");
+            Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
         }
 
         public static IEnumerable<Control> All(Control root) =>
