@@ -381,6 +381,9 @@ namespace LocalWPFixer
             };
             lnkOpenSource.Click += lnkSrc_Click;
             pFooter.Controls.Add(lnkOpenSource);
+
+            // WinForms docks the last-added child first: stack the panels in the order added, the Fill ones last
+            foreach (Control c in new Control[] { pHeader, pSpacer1, tlCards, pSpacer2, pControls, pSpacer3, pFooter, pLogContainer, txtLog }) c.BringToFront();
         }
 
         private void SetupBackgroundWorker()
@@ -731,9 +734,10 @@ namespace LocalWPFixer
         private void RestoreBackups(string servicesDir, string sitesDir)
         {
             int restored = 0;
-            if (Directory.Exists(servicesDir))
+            foreach (string dir in new[] { servicesDir, sitesDir })
+            if (Directory.Exists(dir))
             {
-                string[] backups = Directory.GetFiles(servicesDir, "*.bak", SearchOption.AllDirectories);
+                string[] backups = Directory.GetFiles(dir, "*.bak", SearchOption.AllDirectories);
                 foreach (string b in backups)
                 {
                     string original = b.Substring(0, b.Length - 4);

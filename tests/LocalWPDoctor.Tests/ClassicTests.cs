@@ -29,6 +29,7 @@ namespace LocalWPDoctor.Tests
                 Assert.Contains("[✓] Healthy: MariadbService.js (maxTries = 30)", log);
                 Assert.Contains("[!] Found 1 stale PID lock files.", log);
                 Assert.Equal("Status: Action required! 1 low timeout(s), 1 stale PID(s).", Status(form));
+                Ui.AssertUncovered(Ui.Find<RichTextBox>(form));
             }
         }
 

@@ -52,6 +52,8 @@ namespace LocalWPDoctor.Tests
                 Assert.Equal("1 Stale | Needs cleaning", Card(form, "STALE PID LOCKS"));
                 Assert.Equal("2 Detected | 1/2 HDD Boosted", Card(form, "LOCAL SITES"));
                 Assert.Equal("10004 FREE | Ready for startup", Card(form, "PORT 10004"));
+                Ui.AssertUncovered(Ui.Find<RichTextBox>(form));
+                Ui.AssertUncovered(Ui.Find<Button>(form, "Restore Backups"));
 
                 Ui.Write(Ui.MysqlJs, "const maxTries = 20;\n");
                 File.Delete(Ui.Pid);
@@ -143,8 +145,8 @@ namespace LocalWPDoctor.Tests
                 Assert.True(File.Exists(Ui.MysqlJs + ".bak"));
 
                 Ui.Answer(DialogResult.Yes, () => Run(form, "Restore Backups"));
-                Assert.Equal(before.Take(2), Originals.Take(2).Select(File.ReadAllText));
-                Assert.False(File.Exists(Ui.MysqlJs + ".bak"));
+                Assert.Equal(before, Originals.Select(File.ReadAllText));
+                Assert.Empty(Directory.GetFiles(Ui.Home, "*.bak", SearchOption.AllDirectories));
             }
         }
 

@@ -186,6 +186,9 @@ namespace LocalWPFixerClassic
             lblFooter.AutoSize = true;
             lblFooter.Padding = new Padding(0, 10, 0, 0);
             footerPanel.Controls.Add(lblFooter);
+
+            // WinForms docks the last-added child first: stack the panels in the order added, the Fill ones last
+            foreach (Control c in new Control[] { headerPanel, spaceA, cardPanel, spaceB, footerPanel, logPanel, txtLog }) c.BringToFront();
         }
 
         private Button CreateButton(string text, Color bg, Color fg, int x, int y, int width, int height)
