@@ -737,7 +737,7 @@ namespace LocalWPFixer
             foreach (string dir in new[] { servicesDir, sitesDir })
             if (Directory.Exists(dir))
             {
-                string[] backups = Directory.GetFiles(dir, "*.bak", SearchOption.AllDirectories);
+                string[] backups = Directory.GetFiles(dir, dir == sitesDir ? "my.cnf.hbs.bak" : "*.bak", SearchOption.AllDirectories);
                 foreach (string b in backups)
                 {
                     string original = b.Substring(0, b.Length - 4);

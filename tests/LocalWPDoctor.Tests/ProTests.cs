@@ -133,6 +133,9 @@ namespace LocalWPDoctor.Tests
         public void RestoreBackupsAnsweredYesBringsBackTheOriginalsAndNoChangesNothing()
         {
             Ui.MakeLayout();
+            string wpConfig = Path.Combine(Ui.Home, "Local Sites", "alpha", "app", "public", "wp-config.php");
+            Ui.Write(wpConfig, "live");
+            Ui.Write(wpConfig + ".bak", "the user's own backup");
             string[] before = Originals.Select(File.ReadAllText).ToArray();
             using (MainForm form = Start())
             {
@@ -146,7 +149,8 @@ namespace LocalWPDoctor.Tests
 
                 Ui.Answer(DialogResult.Yes, () => Run(form, "Restore Backups"));
                 Assert.Equal(before, Originals.Select(File.ReadAllText));
-                Assert.Empty(Directory.GetFiles(Ui.Home, "*.bak", SearchOption.AllDirectories));
+                Assert.Equal(new[] { wpConfig + ".bak" }, Directory.GetFiles(Ui.Home, "*.bak", SearchOption.AllDirectories));
+                Assert.Equal("live", File.ReadAllText(wpConfig));
             }
         }
 
