@@ -779,6 +779,13 @@ namespace LocalWPFixer
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             progressBar.Value = 100;
+            if (e.Error != null)
+            {
+                lblStatusHeader.Text = "Status: Operation failed • See the activity log";
+                lblStatusHeader.ForeColor = colRose;
+                Log($"[!] Operation failed: {e.Error.Message}", colRose);
+                return;
+            }
             lblStatusHeader.Text = "Status: Engine Ready • System Healthy";
             lblStatusHeader.ForeColor = colEmerald;
             Log(@"--------------------------------------------------------------------------", Color.FromArgb(71, 85, 105));

@@ -23,7 +23,8 @@ namespace LocalWPDoctor.Tests
             return form;
         }
 
-        static int Done(Form form) => Regex.Matches(Ui.Log(form), @"\[DONE\]").Count;
+        // Each background job ends in one of these two lines
+        static int Done(Form form) => Regex.Matches(Ui.Log(form), @"\[DONE\]|\[!\] Operation failed").Count;
 
         // Clicks the button and waits for the background job that it starts
         static void Run(Form form, string button)
@@ -80,6 +81,13 @@ namespace LocalWPDoctor.Tests
                 Assert.False(File.Exists(Ui.SiteConfig("beta") + ".bak"));
                 Assert.Equal("2 Patched | All services optimized", Card(form, "DB SERVICES"));
                 Assert.Equal("2 Detected | 2/2 HDD Boosted", Card(form, "LOCAL SITES"));
+
+                Ui.Write(Ui.Pid, "4242");
+                using (File.Open(Ui.MysqlJs, FileMode.Open, FileAccess.Read, FileShare.None))
+                    Run(form, "Auto-Repair");
+                Assert.True(File.Exists(Ui.Pid));
+                Assert.Contains("[!] Operation failed: ", Ui.Log(form));
+                Assert.DoesNotContain("Healthy", Ui.Find<Label>(form, "Status:").Text);
             }
         }
 
