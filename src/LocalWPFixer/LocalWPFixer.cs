@@ -1,4 +1,3 @@
-#pragma warning disable CS0657
 using System;
 using System.ComponentModel;
 using System.Drawing;
