@@ -585,7 +585,7 @@ namespace LocalWPFixer
 
             if (repair)
             {
-                UpdateCard(cardServices, $"{patchedCount} Patched", $"All services optimized", colEmerald);
+                UpdateCard(cardServices, $"{patchedCount} Patched", "All services optimized", colEmerald);
             }
             else
             {
