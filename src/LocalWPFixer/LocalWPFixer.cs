@@ -378,7 +378,7 @@ namespace LocalWPFixer
                 AutoSize = true,
                 Padding = new Padding(0, 10, 0, 0)
             };
-            lnkOpenSource.Click += lnkSrc_Click;
+            lnkOpenSource.Click += lnkOpenSource_Click;
             pFooter.Controls.Add(lnkOpenSource);
 
             // WinForms docks the last-added child first: stack the panels in the order added, the Fill ones last
@@ -688,8 +688,8 @@ namespace LocalWPFixer
             if (totalSites > 0)
             {
                 string extra = $"{siteOptimized}/{totalSites} HDD Boosted";
-                Color colorCol = siteOptimized == totalSites ? colEmerald : colAmber;
-                UpdateCard(cardSites, $"{totalSites} Detected", extra, colorCol);
+                Color cardColor = siteOptimized == totalSites ? colEmerald : colAmber;
+                UpdateCard(cardSites, $"{totalSites} Detected", extra, cardColor);
             }
             else
             {
@@ -832,7 +832,7 @@ namespace LocalWPFixer
             );
         }
 
-        private void lnkSrc_Click(object sender, EventArgs e)
+        private void lnkOpenSource_Click(object sender, EventArgs e)
         {
             string appDir = AppDomain.CurrentDomain.BaseDirectory;
             string srcFile = Path.Combine(appDir, "LocalWPFixer.cs");
